@@ -57,6 +57,22 @@ namespace OptionStdPlugin
         private CurrentConnectionInfo curConInfo;
         private bool openCalled;
 
+        #region Constructor
+        /// <summary>
+        /// Creates the plugin for a device. OpenDevice starts the polling thread.
+        /// </summary>
+        public OptionStdPlugin(Device device) : base(device)
+        {
+            bugHandler = new BugsHandler();
+            shutdownDevice = new ManualResetEvent(false);
+            thrdOption = new Thread(new ThreadStart(runOptionProcesses));
+            thrdOption.IsBackground = true;
+            rasCon = new RASConnection();
+            rasCon.TrafficOccurred += new TrafficOccurredDelegate(onRASTrafficOccurred);
+            curConInfo = new CurrentConnectionInfo();
+        }
+        #endregion
+
         #region Timer function
         /// <summary>
         /// This procedure controls all state monitoring, polling and sampling of signal strength.
