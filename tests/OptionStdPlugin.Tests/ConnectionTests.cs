@@ -4,18 +4,11 @@ using Xunit;
 
 namespace OptionStdPlugin.Tests
 {
-    public class ConnectionCard : Host
+    public class ConnectionTests : IClassFixture<DefaultCard>
     {
-        public ConnectionCard() : base("COM41", new RecordingCard())
-        {
-        }
-    }
+        private readonly DefaultCard host;
 
-    public class ConnectionTests : IClassFixture<ConnectionCard>
-    {
-        private readonly ConnectionCard host;
-
-        public ConnectionTests(ConnectionCard host)
+        public ConnectionTests(DefaultCard host)
         {
             this.host = host;
         }

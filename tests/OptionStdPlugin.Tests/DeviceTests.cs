@@ -7,18 +7,11 @@ using Plugin = OptionStdPlugin.OptionStdPlugin;
 
 namespace OptionStdPlugin.Tests
 {
-    public class OpenedCard : Host
+    public class DeviceTests : IClassFixture<DefaultCard>
     {
-        public OpenedCard() : base("COM11", new RecordingCard())
-        {
-        }
-    }
+        private readonly DefaultCard host;
 
-    public class DeviceTests : IClassFixture<OpenedCard>
-    {
-        private readonly OpenedCard host;
-
-        public DeviceTests(OpenedCard host)
+        public DeviceTests(DefaultCard host)
         {
             this.host = host;
         }
@@ -81,7 +74,7 @@ namespace OptionStdPlugin.Tests
         {
             RecordingCard card = new RecordingCard();
             card.IMSI = "";
-            using (Host host = new Host("COM12", card))
+            using (Host host = new Host(card))
             {
                 Assert.True(host.Opened);
                 Assert.False(host.Plugin.SIMStatus.getStatus(SIMStateType.Inserted));
@@ -91,7 +84,7 @@ namespace OptionStdPlugin.Tests
         [Fact]
         public void CloseDevice_DisconnectsAndStopsPolling()
         {
-            Host host = new Host("COM13", new RecordingCard());
+            Host host = new Host(new RecordingCard());
             Assert.True(host.WaitFor("NetworkStateChanged 10602", 0, 30));
             Gen25NetworkProfile profile = new Gen25NetworkProfile();
             profile.DialupInformation.PhoneNumber = "*99#";

@@ -31,9 +31,22 @@ namespace OptionStdPlugin.Tests
             get { lock (this) { return Lines.Count; } }
         }
 
-        public bool Received(string line)
+        /// <summary>
+        /// Whether the card was sent the line, from the given count of lines on.
+        /// </summary>
+        public bool Received(string line, int from = 0)
         {
-            lock (this) { return Lines.Contains(line); }
+            lock (this) { return Lines.IndexOf(line, from) >= 0; }
+        }
+    }
+
+    /// <summary>
+    /// A new card with its default state, opened.
+    /// </summary>
+    public class DefaultCard : Host
+    {
+        public DefaultCard() : base(new RecordingCard())
+        {
         }
     }
 
@@ -48,9 +61,11 @@ namespace OptionStdPlugin.Tests
         public readonly Plugin Plugin;
         public readonly bool Opened;
         private readonly List<string> events = new List<string>();
+        private static int ports;
 
-        public Host(string port, RecordingCard card)
+        public Host(RecordingCard card)
         {
+            string port = "COM" + (100 + Interlocked.Increment(ref ports));
             Card = card;
             DataCard.Insert(port, card);
             Device.Port = port;

@@ -6,7 +6,7 @@ namespace OptionStdPlugin.Tests
 {
     public class ThreeOperators : Host
     {
-        public ThreeOperators() : base("COM21", card())
+        public ThreeOperators() : base(card())
         {
         }
 

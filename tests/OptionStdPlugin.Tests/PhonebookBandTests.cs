@@ -4,25 +4,11 @@ using Xunit;
 
 namespace OptionStdPlugin.Tests
 {
-    public class PhonebookCard : Host
+    public class PhonebookBandTests : IClassFixture<DefaultCard>
     {
-        public PhonebookCard() : base("COM61", card())
-        {
-        }
+        private readonly DefaultCard host;
 
-        private static RecordingCard card()
-        {
-            RecordingCard card = new RecordingCard();
-            card.Band = 3;
-            return card;
-        }
-    }
-
-    public class PhonebookBandTests : IClassFixture<PhonebookCard>
-    {
-        private readonly PhonebookCard host;
-
-        public PhonebookBandTests(PhonebookCard host)
+        public PhonebookBandTests(DefaultCard host)
         {
             this.host = host;
         }
@@ -45,6 +31,11 @@ namespace OptionStdPlugin.Tests
             PhonebookMemory memory = host.Plugin.GetMemorySettings();
             Assert.Equal(250, memory.TotalLocations);
             Assert.Equal(14, memory.MaxRecordLength);
+
+            host.Card.Phonebooks["SM"].Size = 300;
+            int sent = host.Card.Count;
+            host.Plugin.GetEntries();
+            Assert.True(host.Card.Received("AT+CPBR=1,250", sent));
         }
 
         [Fact]
@@ -80,6 +71,7 @@ namespace OptionStdPlugin.Tests
         [Fact]
         public void Bands_AreListedAndSelected()
         {
+            host.Card.Band = 3;
             BandsCollection bands = host.Plugin.SupportedBands;
             Assert.Equal(5, bands.Count);
             Assert.Equal(3, host.Plugin.ActiveBand.Value);

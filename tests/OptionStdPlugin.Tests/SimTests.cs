@@ -22,7 +22,7 @@ namespace OptionStdPlugin.Tests
         [Fact]
         public void LockedSim_AtOpen_TakesThePin()
         {
-            using (Host host = new Host("COM31", pinEnabled()))
+            using (Host host = new Host(pinEnabled()))
             {
                 assertSim(host, true, true, false);
                 int security = host.IndexOf("SIMSecurityEventOccurred 50204", 0);
@@ -41,12 +41,12 @@ namespace OptionStdPlugin.Tests
         public void BlockedSim_TakesThePukAndANewPin()
         {
             RecordingCard card = pinEnabled();
-            DataCard.Insert("COM32", card);
+            card.Send("AT+CFUN=1");
             for (int i = 0; i < 3; i++)
             {
                 card.Send("AT+CPIN=\"0000\"");
             }
-            using (Host host = new Host("COM32", card))
+            using (Host host = new Host(card))
             {
                 assertSim(host, true, false, true);
                 Assert.True(host.IndexOf("SIMSecurityEventOccurred 50204", 0) >= 0);
@@ -59,7 +59,7 @@ namespace OptionStdPlugin.Tests
         [Fact]
         public void EnableCredentials_LocksAndUnlocksTheSim()
         {
-            using (Host host = new Host("COM33", new RecordingCard()))
+            using (Host host = new Host(new RecordingCard()))
             {
                 Assert.True(host.Plugin.EnableCredentials(true, "1234"));
                 assertSim(host, true, true, false);
@@ -83,7 +83,7 @@ namespace OptionStdPlugin.Tests
         public void ChangeCredentials_GivesTheSimANewPin()
         {
             RecordingCard card = pinEnabled();
-            using (Host host = new Host("COM34", card))
+            using (Host host = new Host(card))
             {
                 Assert.True(host.Plugin.EnterCredentials("1234", null));
                 Assert.False(host.Plugin.ChangeCredentials("0000", "5678"));
@@ -96,7 +96,7 @@ namespace OptionStdPlugin.Tests
         [Fact]
         public void ConfigureSMS_WaitsForAReadySim()
         {
-            using (Host host = new Host("COM35", pinEnabled()))
+            using (Host host = new Host(pinEnabled()))
             {
                 Assert.False(host.Plugin.ConfigureSMS());
                 Assert.Equal("", host.Plugin.Settings.ServiceCentreNo);

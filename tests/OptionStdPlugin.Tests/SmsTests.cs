@@ -3,18 +3,11 @@ using Xunit;
 
 namespace OptionStdPlugin.Tests
 {
-    public class SmsCard : Host
+    public class SmsTests : IClassFixture<DefaultCard>
     {
-        public SmsCard() : base("COM51", new RecordingCard())
-        {
-        }
-    }
+        private readonly DefaultCard host;
 
-    public class SmsTests : IClassFixture<SmsCard>
-    {
-        private readonly SmsCard host;
-
-        public SmsTests(SmsCard host)
+        public SmsTests(DefaultCard host)
         {
             this.host = host;
         }
@@ -73,7 +66,7 @@ namespace OptionStdPlugin.Tests
 
     public class UnregisteredCard : Host
     {
-        public UnregisteredCard() : base("COM52", card())
+        public UnregisteredCard() : base(card())
         {
         }
 
