@@ -67,6 +67,7 @@ namespace OptionStdPlugin.Tests
             Plugin plugin = new Plugin(new PCCardModem { Port = "COM99" });
             Assert.False(plugin.OpenDevice());
             Assert.False(plugin.IsReady);
+            plugin.CloseDevice();
         }
 
         [Fact]
