@@ -141,6 +141,14 @@ namespace MelsatiaMobile
             return fields.ToArray();
         }
 
+        /// <summary>
+        /// The type of address of a number: 145 where it is international (starts with +), else 129.
+        /// </summary>
+        internal static string NumberType(string number)
+        {
+            return number.StartsWith("+") ? "145" : "129";
+        }
+
         private static string flag(bool value)
         {
             return value ? "1" : "0";
@@ -448,7 +456,7 @@ namespace MelsatiaMobile
         public void WriteEntry(PhonebookEntry entry)
         {
             execute("AT+CPBW=" + (entry.Index == 0 ? "" : entry.Index.ToString()) + ",\"" + entry.Number + "\"," +
-                (entry.Number.StartsWith("+") ? "145" : "129") + ",\"" + entry.Name + "\"");
+                NumberType(entry.Number) + ",\"" + entry.Name + "\"");
         }
 
         public PhonebookCollection ReadEntries(int total)

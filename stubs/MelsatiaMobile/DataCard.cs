@@ -490,7 +490,7 @@ namespace MelsatiaMobile
                 case "+CSCA":
                     if (args == "?")
                     {
-                        return ok("+CSCA: \"" + ServiceCentre + "\"," + (ServiceCentre.StartsWith("+") ? "145" : "129"));
+                        return ok("+CSCA: \"" + ServiceCentre + "\"," + ATBasedModem.NumberType(ServiceCentre));
                     }
                     ServiceCentre = values[0];
                     return "OK";
@@ -594,7 +594,7 @@ namespace MelsatiaMobile
                     if (entry.Index >= first && entry.Index <= last)
                     {
                         reply.Append("+CPBR: " + entry.Index + ",\"" + entry.Number + "\"," +
-                            (entry.Number.StartsWith("+") ? "145" : "129") + ",\"" + entry.Name + "\"\r\n");
+                            ATBasedModem.NumberType(entry.Number) + ",\"" + entry.Name + "\"\r\n");
                     }
                 }
                 return reply.Append("OK").ToString();
