@@ -2825,9 +2825,7 @@ namespace OptionStdPlugin
             get
             {
                 Band band  = new Band("", 0, false);//not supported by default
-                // This reads the cached band list, so SupportedBands must have been read first or
-                // bands is still null.
-                for (int i=0;i<bands.Count;i++)
+                for (int i=0;i<SupportedBands.Count;i++)
                 {
                     if (bands[i].Selected)
                     {

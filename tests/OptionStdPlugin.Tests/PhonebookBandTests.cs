@@ -72,9 +72,9 @@ namespace OptionStdPlugin.Tests
         public void Bands_AreListedAndSelected()
         {
             host.Card.Band = 3;
+            Assert.Equal(3, host.Plugin.ActiveBand.Value);
             BandsCollection bands = host.Plugin.SupportedBands;
             Assert.Equal(5, bands.Count);
-            Assert.Equal(3, host.Plugin.ActiveBand.Value);
             Assert.True(bands[2].Selected);
 
             Assert.True(host.Plugin.SelectBand(bands[1]));
