@@ -814,8 +814,8 @@ namespace OptionStdPlugin
 			
             try
             {
-				// A second call returns true without opening the modem again. The flag is cleared
-				// only by CloseDevice.
+				// A second call after a successful open returns true without opening the modem
+				// again. The flag is cleared by CloseDevice and by a failed open.
 				if (openCalled)
 				{
 					bugHandler.Log(LogInfoLevel.Information, "Device already opened", OptionStdPlugin.NAMESPACE_NAME);
@@ -842,6 +842,16 @@ namespace OptionStdPlugin
                 //open and initialize modem
                 if (!isReady)
                 {
+                    // CloseDevice released the thread, its event and the dialer, so opening again
+                    // creates them anew.
+                    if (shutdownDevice.SafeWaitHandle.IsClosed)
+                    {
+                        shutdownDevice = new ManualResetEvent(false);
+                        thrdOption = new Thread(new ThreadStart(runOptionProcesses));
+                        thrdOption.IsBackground = true;
+                        rasCon = new RASConnection();
+                        rasCon.TrafficOccurred += new TrafficOccurredDelegate(onRASTrafficOccurred);
+                    }
 					modem = new ATBasedModem();
 					modem.Open(@"\\.\" + ((PCCardModem)device).Port);
 					
@@ -943,6 +953,7 @@ namespace OptionStdPlugin
 					// isReady follows newState, so an exception anywhere during opening leaves the
 					// device not ready. It also stops the "Device opened" event from firing.
 					isReady = newState;
+					this.openCalled = newState;
                 }
                 finally
                 {
@@ -1046,6 +1057,7 @@ namespace OptionStdPlugin
                 {
                     this.isCriticalActRunning = false;
                     this.openCalled = false;
+                    this.isReady = false;
                 }
                 finally
                 {
@@ -1081,7 +1093,7 @@ namespace OptionStdPlugin
         /// </summary>
         public override void RefreshDeviceData()
         {
-            bool bLocked = false;
+            bool bLocked = false, bCritical = false;
             try
             {
                 // The check for a running operation happens outside the lock, so two callers can
@@ -1092,6 +1104,7 @@ namespace OptionStdPlugin
                     try
                     {
                         this.isCriticalActRunning = true;
+                        bCritical = true;
                     }
                     finally
                     {
@@ -1168,7 +1181,11 @@ namespace OptionStdPlugin
                 Monitor.Enter(this);
                 try
                 {
-                    this.isCriticalActRunning = false;
+                    // Only a call that set the flag clears it.
+                    if (bCritical)
+                    {
+                        this.isCriticalActRunning = false;
+                    }
                 }
                 finally
                 {
@@ -1853,8 +1870,7 @@ namespace OptionStdPlugin
                             bLocked = true;
 
                             tempResp = modem.Pin(ATCommandType.Write, currentPINPUK, newPIN);
-                            // bReEnabling marks the PUK path, so that on success all four flags
-                            // are set rather than only the PIN flags.
+                            // bReEnabling marks the PUK path.
                             bReEnabling = true;
                         }
                     }
@@ -1914,17 +1930,17 @@ namespace OptionStdPlugin
                         retVal = true;
                         if (!bReEnabling)
                         {
-                            simState.setStatus(SIMStateType.Locked, true);
-                            simState.setStatus(SIMStateType.RequirePIN, true);
+                            simState.setStatus(SIMStateType.Locked, false);
+                            simState.setStatus(SIMStateType.RequirePIN, false);
                             simState.setStatus(SIMStateType.RequirePUK, false);
                             simState.setStatus(SIMStateType.RequirePIN2, false);
                         }
                         else
                         {
-                            simState.setStatus(SIMStateType.Locked, true);
-                            simState.setStatus(SIMStateType.RequirePIN, true);
-                            simState.setStatus(SIMStateType.RequirePUK, true);
-                            simState.setStatus(SIMStateType.RequirePIN2, true);
+                            simState.setStatus(SIMStateType.Locked, false);
+                            simState.setStatus(SIMStateType.RequirePIN, false);
+                            simState.setStatus(SIMStateType.RequirePUK, false);
+                            simState.setStatus(SIMStateType.RequirePIN2, false);
                         }
                     }
                     else
@@ -2116,7 +2132,7 @@ namespace OptionStdPlugin
                             // The first argument depends only on whether delivery reports are
                             // requested. The last argument depends on the message class, and any
                             // class not listed is treated like Class2.
-                            if (SMSSettingsTemp.RequestSMSDelivery)
+                            if (!SMSSettingsTemp.RequestSMSDelivery)
                             {
                                 switch (SMSSettingsTemp.MessageClass)
                                 {
@@ -2612,6 +2628,7 @@ namespace OptionStdPlugin
                         bLocked = true;
 
                         modem.WriteEntry(newEntry);
+                        retVal = true;
                     }
                 }
                 catch (Exception e)
@@ -2625,9 +2642,6 @@ namespace OptionStdPlugin
                         Monitor.Exit(modem);
                     }
                 }
-                // This is set whether or not the entry was written, so a busy modem or a failed
-                // write still reports true.
-                retVal = true;
             }
             catch (Exception e)
             {

@@ -66,6 +66,7 @@ namespace OptionStdPlugin.Tests
         {
             Plugin plugin = new Plugin(new PCCardModem { Port = "COM99" });
             Assert.False(plugin.OpenDevice());
+            Assert.False(plugin.OpenDevice());
             Assert.False(plugin.IsReady);
             plugin.CloseDevice();
         }
@@ -96,6 +97,17 @@ namespace OptionStdPlugin.Tests
             int sent = host.Card.Count;
             Thread.Sleep(6000);
             Assert.Equal(sent, host.Card.Count);
+            Assert.False(host.Plugin.IsReady);
+
+            Assert.True(host.Plugin.OpenDevice());
+            sent = host.Card.Count;
+            for (int i = 0; i < 40 && host.Card.Count == sent; i++)
+            {
+                Thread.Sleep(500);
+            }
+            Assert.True(host.Card.Count > sent);
+            Assert.True(host.Plugin.Connect(profile));
+            Assert.True(host.Plugin.CloseDevice());
         }
     }
 }

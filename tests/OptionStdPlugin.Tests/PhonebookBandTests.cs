@@ -45,6 +45,7 @@ namespace OptionStdPlugin.Tests
             Assert.True(host.Plugin.SaveEntry(entry(2, "+441632960002", "Second")));
             Assert.True(host.Plugin.SaveEntry(entry(0, "01632960001", "First")));
             Assert.True(host.Plugin.SaveEntry(entry(0, "01632960003", "Third")));
+            Assert.False(host.Plugin.SaveEntry(entry(501, "01632960004", "Fourth")));
             SortedDictionary<int, PhonebookEntry> saved = host.Card.Phonebooks["ME"].Entries;
             Assert.Equal(new int[] { 1, 2, 3 }, saved.Keys);
             Assert.Equal("First", saved[1].Name);

@@ -33,6 +33,7 @@ namespace OptionStdPlugin.Tests
                 assertSim(host, true, false, false);
                 Assert.True(host.Plugin.EnterCredentials("1234", null));
                 Assert.Equal("READY", host.Card.SimState);
+                assertSim(host, false, false, false);
                 Assert.True(host.WaitFor("NetworkStateChanged 10602 Available", 0, 40));
             }
         }
@@ -53,6 +54,7 @@ namespace OptionStdPlugin.Tests
                 Assert.True(host.Plugin.EnterCredentials("12345678", "4321"));
                 Assert.Equal("READY", card.SimState);
                 Assert.Equal("4321", card.Pin);
+                assertSim(host, false, false, false);
             }
         }
 

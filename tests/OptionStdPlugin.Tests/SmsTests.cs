@@ -36,12 +36,12 @@ namespace OptionStdPlugin.Tests
             settings.ValidityPeriod = 167;
             host.Plugin.Settings = settings;
             Assert.Equal("+447700900099", host.Card.ServiceCentre);
-            Assert.Equal(new int[] { 17, 167, 0, 241 }, host.Card.SmsParameters);
+            Assert.Equal(new int[] { 49, 167, 0, 241 }, host.Card.SmsParameters);
 
             settings.RequestSMSDelivery = false;
             settings.MessageClass = MessageClass.Class3;
             host.Plugin.Settings = settings;
-            Assert.Equal(new int[] { 49, 167, 0, 243 }, host.Card.SmsParameters);
+            Assert.Equal(new int[] { 17, 167, 0, 243 }, host.Card.SmsParameters);
             Assert.Same(settings, host.Plugin.Settings);
         }
 
