@@ -1166,7 +1166,7 @@ namespace OptionStdPlugin
                                 Monitor.Exit(modem);
                             }
                         }
-                        ((PCCardModem)device).Driver = strModelId;
+                        device.Driver = strModelId;
                         ((PCCardModem)device).Manufacturer = strManufacturer;
                         ((PCCardModem)device).Firmware = strRevId;
                     }
@@ -1405,7 +1405,7 @@ namespace OptionStdPlugin
 
 										if (arData.Length > 1)
 										{
-											((Gen25Network)(Gen3Network)available[index]).Name = System.Text.RegularExpressions.Regex.Replace(arData[1], "\"", "");
+											((Gen25Network)available[index]).Name = System.Text.RegularExpressions.Regex.Replace(arData[1], "\"", "");
 											if (arData.Length > 3)
 											{
 												// The numeric operator field holds MCC and MNC
@@ -1415,8 +1415,8 @@ namespace OptionStdPlugin
 												// catch logs it.
 												cleanVal = System.Text.RegularExpressions.Regex.Replace(arData[3], "\"", "");
 
-												((Gen25Network)(Gen3Network)available[index]).MCC = cleanVal.Substring(0,3);
-												((Gen25Network)(Gen3Network)available[index]).MNC = cleanVal.Substring(3,2);
+												((Gen25Network)available[index]).MCC = cleanVal.Substring(0,3);
+												((Gen25Network)available[index]).MNC = cleanVal.Substring(3,2);
 											}
 										}
 										index++;
@@ -1531,7 +1531,7 @@ namespace OptionStdPlugin
                                 ((Gen25Network)curNetwork).MNC = ((Gen25Network)newNetwork).MNC;
                                 ((Gen25Network)curNetwork).MCC= ((Gen25Network)newNetwork).MCC;
                                 ((Gen25Network)curNetwork).Name = ((Gen25Network)newNetwork).Name;
-                                ((Gen25Network)curNetwork).State = NetworkStateType.Available;
+                                curNetwork.State = NetworkStateType.Available;
                                 ((Gen25Network)curNetwork).SignalStrength = SignalStrengthType.StrongMax;
 
                                 onNetworkStateChanged(10602, "Network available.", this.curNetwork.State);
@@ -1620,7 +1620,7 @@ namespace OptionStdPlugin
             }
             set 
 			{
-                var bLocked = false;
+                bool bLocked = false;
 
                 try
                 {
@@ -2105,8 +2105,6 @@ namespace OptionStdPlugin
             }
             set 
             {
-                SMSSettings SMSSettingsTemp = (SMSSettings)value;
-
                 bool bLocked = false;
 
                 try
@@ -2127,50 +2125,50 @@ namespace OptionStdPlugin
                         {
                             bLocked = true;
 
-                            modem.ServiceCentreNo = SMSSettingsTemp.ServiceCentreNo;
+                            modem.ServiceCentreNo = value.ServiceCentreNo;
 
                             // The first argument depends only on whether delivery reports are
                             // requested. The last argument depends on the message class, and any
                             // class not listed is treated like Class2.
-                            if (!SMSSettingsTemp.RequestSMSDelivery)
+                            if (!value.RequestSMSDelivery)
                             {
-                                switch (SMSSettingsTemp.MessageClass)
+                                switch (value.MessageClass)
                                 {
                                     case MessageClass.Class0: 
-                                        modem.SetSMSTextModeSettings(0x11, SMSSettingsTemp.ValidityPeriod, 0x00, 0xF0);
+                                        modem.SetSMSTextModeSettings(0x11, value.ValidityPeriod, 0x00, 0xF0);
                                         break;
                                     case MessageClass.Class1:
-                                        modem.SetSMSTextModeSettings(0x11, SMSSettingsTemp.ValidityPeriod, 0x00, 0xF1);
+                                        modem.SetSMSTextModeSettings(0x11, value.ValidityPeriod, 0x00, 0xF1);
                                         break;
                                     case MessageClass.Class2:
-                                        modem.SetSMSTextModeSettings(0x11, SMSSettingsTemp.ValidityPeriod, 0x00, 0xF2);
+                                        modem.SetSMSTextModeSettings(0x11, value.ValidityPeriod, 0x00, 0xF2);
                                         break;
                                     case MessageClass.Class3:
-                                        modem.SetSMSTextModeSettings(0x11, SMSSettingsTemp.ValidityPeriod, 0x00, 0xF3);
+                                        modem.SetSMSTextModeSettings(0x11, value.ValidityPeriod, 0x00, 0xF3);
                                         break;
                                     default:
-                                        modem.SetSMSTextModeSettings(0x11, SMSSettingsTemp.ValidityPeriod, 0x00, 0xF2);
+                                        modem.SetSMSTextModeSettings(0x11, value.ValidityPeriod, 0x00, 0xF2);
                                         break;
                                 }
                             }
                             else
                             {
-                                switch (SMSSettingsTemp.MessageClass)
+                                switch (value.MessageClass)
                                 {
                                     case MessageClass.Class0:
-                                        modem.SetSMSTextModeSettings(0x31, SMSSettingsTemp.ValidityPeriod, 0x00, 0xF0);
+                                        modem.SetSMSTextModeSettings(0x31, value.ValidityPeriod, 0x00, 0xF0);
                                         break;
                                     case MessageClass.Class1:
-                                        modem.SetSMSTextModeSettings(0x31, SMSSettingsTemp.ValidityPeriod, 0x00, 0xF1);
+                                        modem.SetSMSTextModeSettings(0x31, value.ValidityPeriod, 0x00, 0xF1);
                                         break;
                                     case MessageClass.Class2:
-                                        modem.SetSMSTextModeSettings(0x31, SMSSettingsTemp.ValidityPeriod, 0x00, 0xF2);
+                                        modem.SetSMSTextModeSettings(0x31, value.ValidityPeriod, 0x00, 0xF2);
                                         break;
                                     case MessageClass.Class3:
-                                        modem.SetSMSTextModeSettings(0x31, SMSSettingsTemp.ValidityPeriod, 0x00, 0xF3);
+                                        modem.SetSMSTextModeSettings(0x31, value.ValidityPeriod, 0x00, 0xF3);
                                         break;
                                     default:
-                                        modem.SetSMSTextModeSettings(0x31, SMSSettingsTemp.ValidityPeriod, 0x00, 0xF2);
+                                        modem.SetSMSTextModeSettings(0x31, value.ValidityPeriod, 0x00, 0xF2);
                                         break;
                                 }
                             }
@@ -2178,7 +2176,7 @@ namespace OptionStdPlugin
                             // The new settings are stored only after they were written to the
                             // card. If the modem was busy or threw, the old settings stay in
                             // place.
-                            smsConfig = SMSSettingsTemp;
+                            smsConfig = value;
                         }
                     }
                     catch (Exception e)
@@ -2843,7 +2841,7 @@ namespace OptionStdPlugin
                 {
                     if (bands[i].Selected)
                     {
-                        band = (Band)bands[i];
+                        band = bands[i];
                         break;
                     }
                 }
@@ -2902,14 +2900,14 @@ namespace OptionStdPlugin
                 {
                     for (int i=0;i<bands.Count;i++)
                     {
-                        if (((Band)(bands[i])).Value == newBand.Value)
+                        if (bands[i].Value == newBand.Value)
                         {
                             retVal = true;
-                            ((Band)(bands[i])).Selected = true;
+                            bands[i].Selected = true;
                         }
                         else
                         {
-                            ((Band)(bands[i])).Selected = false;
+                            bands[i].Selected = false;
                         }
                     }
 					
