@@ -92,11 +92,11 @@ namespace OptionStdPlugin
                     string sProvider = "";
                     SMSInfo[] infoArray;
 
-                    NetworkStateType bModState = NetworkStateType.Searching;
-                    NetworkStateType bModStateOld = NetworkStateType.Searching;
+                    NetworkStateType gsmState = NetworkStateType.Searching;
+                    NetworkStateType gsmStateOld = NetworkStateType.Searching;
                     
-                    NetworkStateType bGPRSState = NetworkStateType.Searching;
-                    NetworkStateType bGPRSStateOld = NetworkStateType.Searching;
+                    NetworkStateType gprsState = NetworkStateType.Searching;
+                    NetworkStateType gprsStateOld = NetworkStateType.Searching;
                     
                     int nLoop = 0;
 
@@ -135,14 +135,14 @@ namespace OptionStdPlugin
                                     {
                                         bugHandler.Log(LogInfoLevel.Information, "Getting GSM state...", OptionStdPlugin.NAMESPACE_NAME);
 
-                                        bModState = getNetRegState();
-                                        if (bModState == NetworkStateType.Available)
+                                        gsmState = getNetRegState();
+                                        if (gsmState == NetworkStateType.Available)
                                         {
 
                                             // Only a change from Unavailable or Searching to
                                             // Available is acted on. The GPRS state and provider
                                             // are read once per change rather than on every poll.
-                                            if (bModStateOld == NetworkStateType.Unavailable || bModStateOld == NetworkStateType.Searching)
+                                            if (gsmStateOld == NetworkStateType.Unavailable || gsmStateOld == NetworkStateType.Searching)
                                             {
 
                                                 //
@@ -150,20 +150,20 @@ namespace OptionStdPlugin
                                                 //
                                                 bugHandler.Log(LogInfoLevel.Information, "Running, GSM Network found...", OptionStdPlugin.NAMESPACE_NAME);
 
-                                                bGPRSState = getGPRSRegState();
+                                                gprsState = getGPRSRegState();
                                                 sProvider = getNetworkProvider();
                                                 // The old GSM state is set only after the GPRS and
                                                 // provider reads. If GPRS is not yet attached, the
                                                 // old GSM state stays Available, GPRS is not checked
                                                 // again on later polls, and the next change comes
                                                 // only from a GSM state change.
-                                                bModStateOld = bModState;
-                                                if (bGPRSState == NetworkStateType.Available)
+                                                gsmStateOld = gsmState;
+                                                if (gprsState == NetworkStateType.Available)
                                                 {
-                                                    if (bGPRSStateOld == NetworkStateType.Unavailable ||
-                                                        bGPRSStateOld == NetworkStateType.Searching)
+                                                    if (gprsStateOld == NetworkStateType.Unavailable ||
+                                                        gprsStateOld == NetworkStateType.Searching)
                                                     {
-                                                        bGPRSStateOld = bGPRSState;
+                                                        gprsStateOld = gprsState;
                                                         ((Gen25Network)curNetwork).Name = sProvider;
                                                         ((Gen25Network)curNetwork).MNC = "";
                                                         ((Gen25Network)curNetwork).MCC = "";
@@ -180,9 +180,9 @@ namespace OptionStdPlugin
                                                         onNetworkStateChanged(10602, "Network available.", curNetwork.State);
                                                     }
                                                 }
-                                                else if (bGPRSState == NetworkStateType.Unavailable && bGPRSStateOld == NetworkStateType.Available)
+                                                else if (gprsState == NetworkStateType.Unavailable && gprsStateOld == NetworkStateType.Available)
                                                 {
-                                                    bGPRSStateOld = bGPRSState;
+                                                    gprsStateOld = gprsState;
                                                     ((Gen25Network)curNetwork).Name = "";
                                                     ((Gen25Network)curNetwork).MNC = "";
                                                     ((Gen25Network)curNetwork).MCC = "";
@@ -201,11 +201,11 @@ namespace OptionStdPlugin
                                             // A drop in GSM also counts as a drop in GPRS, so that
                                             // when GSM comes back the GPRS check runs again and
                                             // can raise Available.
-                                            if (bModState == NetworkStateType.Unavailable && bModStateOld == NetworkStateType.Available)
+                                            if (gsmState == NetworkStateType.Unavailable && gsmStateOld == NetworkStateType.Available)
                                             {
 
-                                                bModStateOld = bModState;
-                                                bGPRSStateOld = NetworkStateType.Unavailable;
+                                                gsmStateOld = gsmState;
+                                                gprsStateOld = NetworkStateType.Unavailable;
 
                                                 ((Gen25Network)curNetwork).Name = "";
                                                 ((Gen25Network)curNetwork).MNC = "";
@@ -226,7 +226,7 @@ namespace OptionStdPlugin
                                 // Get the signal strength of the current network
                                 //******************************************************************
                                 #region rssi
-                                if (bModStateOld == NetworkStateType.Available)
+                                if (gsmStateOld == NetworkStateType.Available)
                                 {
 
                                     if (!continueThread)
@@ -265,7 +265,7 @@ namespace OptionStdPlugin
                                 // Messages are checked every fourth pass and only while
                                 // registered. A check can run only after SMS configuration has
                                 // succeeded and a SIM is inserted.
-                                if (nLoop % 4 == 0 && bModStateOld == NetworkStateType.Available)
+                                if (nLoop % 4 == 0 && gsmStateOld == NetworkStateType.Available)
                                 {
                                     if (!isCriticalActRunning)
                                     {
@@ -314,13 +314,13 @@ namespace OptionStdPlugin
                         //
                         else if (isReady && !enabled)
                         {
-                            if (bModStateOld == NetworkStateType.Available)
+                            if (gsmStateOld == NetworkStateType.Available)
                             {
-                                bModStateOld = NetworkStateType.Unavailable;
+                                gsmStateOld = NetworkStateType.Unavailable;
                             }
-                            if (bGPRSStateOld == NetworkStateType.Available)
+                            if (gprsStateOld == NetworkStateType.Available)
                             {
-                                bGPRSStateOld = NetworkStateType.Unavailable;
+                                gprsStateOld = NetworkStateType.Unavailable;
                             }
                             if (curRssi != SignalStrengthType.NoSignal)
                             {
@@ -809,7 +809,7 @@ namespace OptionStdPlugin
         {
             bool retVal = false;
             bool newState = false;
-			string state = null;
+			string imsi = null;
 			object val;
 			
             try
@@ -859,9 +859,9 @@ namespace OptionStdPlugin
 					if (!enabled)
 						enabled = modem.Power = true;
 										
-                    state = modem.IMSI;
+                    imsi = modem.IMSI;
                     //SIM not inserted
-                    if (state == "")
+                    if (imsi == "")
 					{
 						simState.setStatus(SIMStateType.Inserted, false);
 						simState.setStatus(SIMStateType.Locked, false);
