@@ -1837,9 +1837,7 @@ namespace OptionStdPlugin
         public bool EnterCredentials(string currentPINPUK, string newPIN)
         {
             bool retVal = false;
-            bool bLocked = false, bReEnabling = false;
-
-            bReEnabling = false;
+            bool bLocked = false;
 
             Object tempResp;//assignment delayed
 
@@ -1870,8 +1868,6 @@ namespace OptionStdPlugin
                             bLocked = true;
 
                             tempResp = modem.Pin(ATCommandType.Write, currentPINPUK, newPIN);
-                            // bReEnabling marks the PUK path.
-                            bReEnabling = true;
                         }
                     }
                     catch (Exception e)
@@ -1901,7 +1897,6 @@ namespace OptionStdPlugin
                             bLocked = true;
 
                             tempResp = modem.Pin(ATCommandType.Write, currentPINPUK, null);
-                            bReEnabling = false;
                         }
                     }
                     catch (Exception e)
@@ -1928,20 +1923,10 @@ namespace OptionStdPlugin
                     if (tempResp.ToString().IndexOf("OK") >= 0)
                     {
                         retVal = true;
-                        if (!bReEnabling)
-                        {
-                            simState.setStatus(SIMStateType.Locked, false);
-                            simState.setStatus(SIMStateType.RequirePIN, false);
-                            simState.setStatus(SIMStateType.RequirePUK, false);
-                            simState.setStatus(SIMStateType.RequirePIN2, false);
-                        }
-                        else
-                        {
-                            simState.setStatus(SIMStateType.Locked, false);
-                            simState.setStatus(SIMStateType.RequirePIN, false);
-                            simState.setStatus(SIMStateType.RequirePUK, false);
-                            simState.setStatus(SIMStateType.RequirePIN2, false);
-                        }
+                        simState.setStatus(SIMStateType.Locked, false);
+                        simState.setStatus(SIMStateType.RequirePIN, false);
+                        simState.setStatus(SIMStateType.RequirePUK, false);
+                        simState.setStatus(SIMStateType.RequirePIN2, false);
                     }
                     else
                     {
