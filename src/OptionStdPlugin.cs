@@ -2068,7 +2068,7 @@ namespace OptionStdPlugin
 
         #endregion //ISwitchableNetwork Members
 
-        #region ISMSCapable Members
+        #region ISMS Members
         public bool DeleteSMS(int index)
         {
             throw new ZMException(50401, "Delete SMS not implemented.");
@@ -2452,7 +2452,7 @@ namespace OptionStdPlugin
             remove { smsArrivedEvent -= value; }
         }
 
-        #endregion //IGSMNetwork Members
+        #endregion //ISMS Members
 
         #region IPhonebook Members
 
